@@ -148,8 +148,8 @@ namespace SELRIVEX.Redis
 		{
 
 
-			// The lock lasts keyLifeSpan seconds (10 s), while the stored keys live keyLifeSpan
-			// minutes.
+			// The lock lasts keyLifeSpan seconds (10 s), while the stored keys live
+			// redisLifeSpanOverride minutes.
 			var success = redLock.Lock(keyKey, new TimeSpan(0, 0, keyLifeSpan), out Redlock.CSharp.Lock myLock);
 			if (!success)
 			{
@@ -190,9 +190,9 @@ namespace SELRIVEX.Redis
 				{
 					// Every registration refreshes the expiry of the whole account hash, which
 					// extends the other tasks of that account too.
-					db.StringSet(getIdKey(id), composeNameAccountValue(account, name), TimeSpan.FromMinutes(keyLifeSpan));
+					db.StringSet(getIdKey(id), composeNameAccountValue(account, name), TimeSpan.FromMinutes(redisLifeSpanOverride));
 					db.HashSet(getNameAccountKey(account, name), idhash(id), j);
-					db.KeyExpire(getNameAccountKey(account,name), TimeSpan.FromMinutes(keyLifeSpan));
+					db.KeyExpire(getNameAccountKey(account,name), TimeSpan.FromMinutes(redisLifeSpanOverride));
 				});
 				if (flagNotify)
 				{
