@@ -3,6 +3,7 @@ using SELRIVEX.Redis;
 using StackExchange.Redis;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -90,9 +91,17 @@ namespace SELRIVEX.Tests
 			Assert.Equal(new[] { import }, DLMTaskManager.getTasks(account, "import").Select(t => t.id));
 			Assert.Equal(new[] { export, import }.OrderBy(g => g), DLMTaskManager.getTasks(account, "*").Select(t => t.id).OrderBy(g => g));
 			Assert.Null(DLMTaskManager.getTasks(Guid.NewGuid().ToString(), "*"));
+
+			// More keys than one SCAN batch covers: every account is still listed.
+			var filler = Enumerable.Range(0, 50000).Select(i => new KeyValuePair<RedisKey, RedisValue>($"filler::{i}", i)).ToArray();
+			db.StringSet(filler);
+			var many = Enumerable.Range(0, 20).Select(_ => Guid.NewGuid()).ToList();
+			many.ForEach(id => DLMTaskManager.EnlistTask(id, id.ToString(), "import"));
 			var all = DLMTaskManager.getAllTasks().Select(t => t.id).ToList();
+			db.KeyDelete(filler.Select(f => f.Key).ToArray());
 			Assert.Contains(import, all);
 			Assert.Contains(elsewhere, all);
+			Assert.Empty(many.Except(all));
 		}
 
 		[Fact]

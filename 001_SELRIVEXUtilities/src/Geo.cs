@@ -34,7 +34,7 @@ namespace SELRIVEX.Utilities
             // ".
             string fullAddress = string.Format("{0},{1},{2} {3}", address, city, state, zip);
 
-            string path = string.Format("/json?address={0}&key={1}", fullAddress, DefaultConfig.GoogleGeoApiKey());
+            string path = string.Format("/json?address={0}&key={1}", Uri.EscapeDataString(fullAddress), DefaultConfig.GoogleGeoApiKey());
 
             string rawObj = WebClient.Call(DefaultConfig.GoogleGeoApiUrl(), path, "GET", null);
 

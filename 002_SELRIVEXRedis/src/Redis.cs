@@ -20,8 +20,8 @@ namespace SELRIVEX.Redis
 		#region Object creation
 
 		/// <summary>
-		/// Connects once, on first use of Multiplexer; a failure in the config or the connection is
-		/// cached by Lazy and rethrown on each later access.
+		/// Connects once, on first use of Multiplexer; a failure in the config is cached by Lazy and
+		/// rethrown on each later access, while an unreachable server is retried in the background.
 		/// </summary>
 		private static Lazy<ConnectionMultiplexer> lazyConnection = new Lazy<ConnectionMultiplexer>(() =>
 		{
@@ -44,7 +44,7 @@ namespace SELRIVEX.Redis
 				}
 
 				// Port, password and ssl are appended only after a host is present; without a host
-				// the string is only ",syncTimeout=10000".
+				// the string is only ",syncTimeout=10000,abortConnect=false".
 				if ((sb.Length > 0) && !string.IsNullOrWhiteSpace((string)config["redis"]["port"]))
 				{
 					sb.Append(":");
@@ -74,6 +74,8 @@ namespace SELRIVEX.Redis
 				// The 10-second synchronous timeout applies to all blocking calls, including those
 				// in the retry loop.
 				sb.Append(",syncTimeout=10000");
+				// Connect returns even when the server can't be reached yet, and keeps reconnecting.
+				sb.Append(",abortConnect=false");
 				return sb.ToString();
 
 			})());

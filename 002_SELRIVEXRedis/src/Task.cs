@@ -574,31 +574,35 @@ namespace SELRIVEX.Redis
 
 				executeRedis(()=>
 				{
-					
-					// Issues a single SCAN from cursor 0 and does not follow the returned cursor,
-					// so keys beyond the first batch (COUNT 20000 is only a hint) can be missed.
-					RedisResult r = db.Execute("scan", new string[] { "0", "MATCH", $"{accountKey}::*", "COUNT", "20000" });
-					if (r == null) return;
-
 					ConcurrentBag<taskProcess> bag = new ConcurrentBag<taskProcess>();
-
-					RedisResult[] y = (RedisResult[])r;
-					if (y.Length < 2) return;
-
-					var allKeys = y[1];
 					List<System.Threading.Tasks.Task> tasks = new List<System.Threading.Tasks.Task>();
-					foreach (var key in (RedisKey[])allKeys)
-					{
-						// Each hash is read on its own thread-pool task; the ConcurrentBag
-						// collects the results, so the order is not defined.
-						tasks.Add(System.Threading.Tasks.Task.Run(()=>
-						{
-							var tps = _getTasks(key);
-							if (tps == null) return;
-							foreach (var tp in tps) bag.Add(tp);
-						}));
 
-					}
+					// Follows the SCAN cursor from 0 until it comes back to 0; COUNT 20000 is only
+					// a hint for the size of each batch.
+					string cursor = "0";
+					do
+					{
+						RedisResult r = db.Execute("scan", new string[] { cursor, "MATCH", $"{accountKey}::*", "COUNT", "20000" });
+						if (r == null) return;
+
+						RedisResult[] y = (RedisResult[])r;
+						if (y.Length < 2) return;
+
+						cursor = (string)y[0];
+						var allKeys = y[1];
+						foreach (var key in (RedisKey[])allKeys)
+						{
+							// Each hash is read on its own thread-pool task; the ConcurrentBag
+							// collects the results, so the order is not defined.
+							tasks.Add(System.Threading.Tasks.Task.Run(()=>
+							{
+								var tps = _getTasks(key);
+								if (tps == null) return;
+								foreach (var tp in tps) bag.Add(tp);
+							}));
+
+						}
+					} while (cursor != "0");
 					System.Threading.Tasks.Task.WaitAll(tasks.ToArray());
 					taskProcesses = bag.Any() ? bag.ToArray() : null;
 				});
@@ -607,7 +611,7 @@ namespace SELRIVEX.Redis
 			}
 			catch
 			{
-				return null;
+				throw;
 			}
 		}
 		
