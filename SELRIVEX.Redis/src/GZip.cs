@@ -13,12 +13,12 @@ namespace SELRIVEX.Redis
 		public static byte[] Zip(string str)
 		{
 			using (var outStream = new MemoryStream())
-				using (var tinyStream = new MemoryStream(Encoding.UTF8.GetBytes(str)))
+				using (var inStream = new MemoryStream(Encoding.UTF8.GetBytes(str)))
 				{
 					// The gzip stream must be disposed before ToArray so that the trailer is
 					// flushed; reading earlier would give truncated output.
 					using (var zipStream = new GZipStream(outStream, CompressionMode.Compress))
-					CopyTo(tinyStream, zipStream);
+					CopyTo(inStream, zipStream);
 
 					return outStream.ToArray();
 				}
@@ -28,14 +28,14 @@ namespace SELRIVEX.Redis
 		public static string Unzip(byte[] bytes)
 		{
 			using (var inStream = new MemoryStream(bytes))
-				using(var bigStream = new MemoryStream())
+				using(var outStream = new MemoryStream())
 				{
 					// The gzip stream is disposed before the result is read, so the output is
 					// complete.
 					using (var zipStream = new GZipStream(inStream, CompressionMode.Decompress))
-							CopyTo(zipStream, bigStream);
+							CopyTo(zipStream, outStream);
 
-					return Encoding.UTF8.GetString(bigStream.ToArray());
+					return Encoding.UTF8.GetString(outStream.ToArray());
 				}
 		}
 
