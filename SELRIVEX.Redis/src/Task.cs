@@ -185,13 +185,12 @@ namespace SELRIVEX.Redis
 					compressedData = compressData,
 				};
 
-				var j = JsonConvert.SerializeObject(t);
 				executeRedis(() =>
 				{
 					// Every registration refreshes the expiry of the whole account hash, which
 					// extends the other tasks of that account too.
 					db.StringSet(getIdKey(id), composeNameAccountValue(account, name), TimeSpan.FromMinutes(redisLifeSpanOverride));
-					db.HashSet(getNameAccountKey(account, name), idhash(id), j);
+					db.HashSet(getNameAccountKey(account, name), idhash(id), JsonConvert.SerializeObject(t));
 					db.KeyExpire(getNameAccountKey(account,name), TimeSpan.FromMinutes(redisLifeSpanOverride));
 				});
 				if (flagNotify)
@@ -585,12 +584,11 @@ namespace SELRIVEX.Redis
 						RedisResult r = db.Execute("scan", new string[] { cursor, "MATCH", $"{accountKey}::*", "COUNT", "20000" });
 						if (r == null) return;
 
-						RedisResult[] y = (RedisResult[])r;
-						if (y.Length < 2) return;
+						RedisResult[] cursorAndKeys = (RedisResult[])r;
+						if (cursorAndKeys.Length < 2) return;
 
-						cursor = (string)y[0];
-						var allKeys = y[1];
-						foreach (var key in (RedisKey[])allKeys)
+						cursor = (string)cursorAndKeys[0];
+						foreach (var key in (RedisKey[])cursorAndKeys[1])
 						{
 							// Each hash is read on its own thread-pool task; the ConcurrentBag
 							// collects the results, so the order is not defined.
